@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using LowGravity;
 using UnityEngine;
+using WeatherRegistry;
 using Xunit;
 
 // The parts share static state, as they do in the game, so the tests run one at a time.
@@ -24,6 +25,7 @@ public abstract class Day
         Plugin.ItemFallSpeed.Value = 0.5f;
         Plugin.CruiserNormalGravity.Value = Plugin.ItemDrift.Value = Plugin.EnemyFloatyGait.Value = Plugin.EnemyDrift.Value = true;
         Plugin.EveryDay.Value = false;
+        WeatherManager.IsSetupFinished = true;
         UnityEngine.Random.InitState(7);
         Engine.Frame();
     }
