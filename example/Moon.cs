@@ -93,7 +93,7 @@ public class Moon
     public static GrabbableObject Drop(Vector3 at, ulong id)
     {
         var item = Spawn<GrabbableObject>("Scrap " + id, at + Vector3.up, id);
-        item.itemProperties = new Item { itemName = "Scrap " + id, weight = 1.1f, verticalOffset = 0.2f };
+        item.itemProperties = new Item { weight = 1.1f, verticalOffset = 0.2f };
         item.startFallingPosition = at + Vector3.up;
         item.targetFloorPosition = at;
         item.fallTime = 0f;

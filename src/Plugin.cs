@@ -16,7 +16,7 @@ namespace LowGravity;
 public sealed class Plugin : BaseUnityPlugin
 {
     /// <summary>
-    /// Drift's message name starts with this, so every machine with the plug-in knows the message.
+    /// Drift.Msg starts with this, the name BepInEx and other plug-ins know this one by.
     /// </summary>
     internal const string Guid = "SelriTix.LowGravity";
 

@@ -22,7 +22,6 @@ public class SelectableLevel
 
 public class Item
 {
-    public string itemName;
     public float weight = 1f;
     public float verticalOffset;
 }

@@ -10,7 +10,7 @@ namespace ModMenu
     {
         public class Item
         {
-            public string Tab, Name, Description;
+            public string Tab, Name;
             public Func<string> Act, Blocked;
         }
 
@@ -18,11 +18,11 @@ namespace ModMenu
 
         public static void Button(string tab, string name, Func<string> onPress, bool enabled, bool visible,
             Func<string> blocked, string description) =>
-            Items.Add(new Item { Tab = tab, Name = name, Description = description, Act = onPress, Blocked = blocked });
+            Items.Add(new Item { Tab = tab, Name = name, Act = onPress, Blocked = blocked });
 
         public static void Toggle(string tab, string name, Func<bool> get, Func<bool, string> set, bool enabled,
             bool visible, Func<string> blocked, string description) =>
-            Items.Add(new Item { Tab = tab, Name = name, Description = description, Act = () => set(!get()), Blocked = blocked });
+            Items.Add(new Item { Tab = tab, Name = name, Act = () => set(!get()), Blocked = blocked });
 
         public static string Press(string tab, string name)
         {

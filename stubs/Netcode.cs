@@ -9,19 +9,18 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable }
 
     public class NetworkManager
     {
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton;
         public bool IsServer, IsListening;
-        public ulong LocalClientId;
         public List<ulong> ConnectedClientsIds = new();
         public NetworkSpawnManager SpawnManager = new();
         public CustomMessagingManager CustomMessagingManager = new();

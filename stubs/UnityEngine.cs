@@ -88,7 +88,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public enum Space { World, Self }
+    public enum Space { World }
 
     public class Transform : Component
     {
@@ -119,7 +119,7 @@ namespace UnityEngine
 
         public Vector3 InverseTransformPoint(Vector3 point) => point - position;
         public Vector3 InverseTransformVector(Vector3 vector) => vector;
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => eulerAngles += eulers;
+        public void Rotate(Vector3 eulers, Space relativeTo) => eulerAngles += eulers;
     }
 
     public struct Vector2
@@ -142,7 +142,6 @@ namespace UnityEngine
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
@@ -220,7 +219,7 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore, Collide }
 
     public static class Physics
     {
@@ -265,7 +264,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ForceMode { Force, Acceleration }
+    public enum ForceMode { Acceleration }
 
     // Gravity and forces change the velocity at each physics step; positions are not moved.
     public class Rigidbody : Component
@@ -274,8 +273,7 @@ namespace UnityEngine
         public bool isKinematic;
         public bool useGravity = true;
 
-        // Only ForceMode.Acceleration is met here: mass plays no part.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        public void AddForce(Vector3 force, ForceMode mode)
         {
             if (!isKinematic) velocity += force * Time.fixedDeltaTime;
         }

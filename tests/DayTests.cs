@@ -11,7 +11,7 @@ public class DayTests : Day
 {
     private PlayerControllerB Player => Moon.Player;
 
-    // One second in the air from standing still; the fall speed it ends with.
+    // Some seconds in the air from a standstill; the fall speed they end with.
     private static float FallFor(PlayerControllerB p, float seconds = 1f)
     {
         p.fallValue = p.fallValueUncapped = 0f;

@@ -9,7 +9,7 @@ public class DriftTests : Day
     // The client's side: a NetworkManager of its own, whose plug-in registers its handler in the next frame.
     private static CustomMessagingManager JoinAsClient()
     {
-        NetworkManager.Singleton = new NetworkManager { IsListening = true, LocalClientId = 1 };
+        NetworkManager.Singleton = new NetworkManager { IsListening = true };
         Engine.Frame();
         return NetworkManager.Singleton.CustomMessagingManager;
     }
