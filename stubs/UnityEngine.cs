@@ -135,6 +135,7 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public float this[int i] => i == 0 ? x : i == 1 ? y : z;
         public static Vector3 zero => default;
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
@@ -215,7 +216,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
         public Collider collider;
     }
 
@@ -242,23 +242,19 @@ namespace UnityEngine
                 float near = float.MinValue, far = float.MaxValue;
                 for (var i = 0; i < 3; i++)
                 {
-                    var o = i == 0 ? origin.x : i == 1 ? origin.y : origin.z;
-                    var v = i == 0 ? d.x : i == 1 ? d.y : d.z;
-                    var lo = i == 0 ? b.min.x : i == 1 ? b.min.y : b.min.z;
-                    var hi = i == 0 ? b.max.x : i == 1 ? b.max.y : b.max.z;
-                    if (Math.Abs(v) < 1e-8f)
+                    if (Math.Abs(d[i]) < 1e-8f)
                     {
-                        if (o < lo || o > hi) far = -1f;
+                        if (origin[i] < b.min[i] || origin[i] > b.max[i]) far = -1f;
                         continue;
                     }
-                    var t1 = (lo - o) / v;
-                    var t2 = (hi - o) / v;
+                    var t1 = (b.min[i] - origin[i]) / d[i];
+                    var t2 = (b.max[i] - origin[i]) / d[i];
                     near = Math.Max(near, Math.Min(t1, t2));
                     far = Math.Min(far, Math.Max(t1, t2));
                 }
                 if (near > far || near < 0f || near > maxDistance || near >= best) continue;
                 best = near;
-                hit = new RaycastHit { point = origin + d * near, distance = near, collider = c };
+                hit = new RaycastHit { point = origin + d * near, collider = c };
             }
             return hit.collider != null;
         }
