@@ -158,10 +158,10 @@ internal static class Monsters
                 s = new State { LastPos = enemy.transform.position, Phase = (enemy.NetworkObjectId % 97UL) / 97f };
                 var anim = enemy.creatureAnimator;
                 // Only types from the assembly that defines EnemyAI can get a model to bob.
-                var swapped = enemy.GetType().Assembly == typeof(EnemyAI).Assembly;
+                var vanilla = enemy.GetType().Assembly == typeof(EnemyAI).Assembly;
                 // An animator on the enemy's own root is never bobbed, since that would move the
                 // enemy itself.
-                if (anim != null && anim.transform != enemy.transform && swapped && !NoBob.Contains(enemy.GetType().Name))
+                if (anim != null && anim.transform != enemy.transform && vanilla && !NoBob.Contains(enemy.GetType().Name))
                     s.Model = anim.transform;
                 States[enemy] = s;
             }
