@@ -60,9 +60,8 @@ internal static class MenuHooks
     private static string Set(bool all, bool on)
     {
         var so = StartOfRound.Instance;
-        LevelWeatherType type;
         // Without the weather type nothing is set, and null is returned.
-        if (!WeatherHook.TryGetType(out type)) return null;
+        if (!WeatherHook.TryGetType(out var type)) return null;
         var chosen = on ? type : LevelWeatherType.None;
         var map = new Dictionary<SelectableLevel, LevelWeatherType>();
         // Null levels and levels without planetHasTime are skipped in both branches.
