@@ -25,9 +25,9 @@ public class Moon
     // WeatherRegistry and ModMenu first, then Low Gravity from its assembly, then WeatherRegistry's setup; once.
     public static void LoadPlugins()
     {
-        if (Chainloader.PluginInfos.ContainsKey("SelriTix.LowGravity")) return;
+        if (Chainloader.PluginInfos.ContainsKey(LowGravity.Plugin.Guid)) return;
         Chainloader.PluginInfos["mrov.WeatherRegistry"] = new PluginInfo();
-        Chainloader.PluginInfos["zenlebex.lethalcompany.modmenu"] = new PluginInfo();
+        Chainloader.PluginInfos[LowGravity.MenuHooks.ModMenuGuid] = new PluginInfo();
         Chainloader.Load(Assembly.Load("LowGravity"));
         WeatherManager.Setup();
     }

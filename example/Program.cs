@@ -18,7 +18,7 @@ Console.WriteLine($"Landed: gravity {Physics.gravity}, jump force {player.jumpFo
 player.thisController.isGrounded = false;
 player.fallValue = player.fallValueUncapped = player.jumpForce;
 Engine.Run(1f);
-Console.WriteLine($"One second into a jump: fall speed {player.fallValue:F1} (at normal gravity {player.jumpForce - 38f:F1})");
+Console.WriteLine($"One second into a jump: fall speed {player.fallValue:F1} (at normal gravity {player.jumpForce - LowGravity.Gravity.VanillaGravity:F1})");
 player.thisController.isGrounded = true;
 Engine.Frame();
 
